@@ -6,7 +6,6 @@
 #include <X11/Xatom.h>
 #include <X11/Xlib.h>
 #include <stdint.h>
-#include <stdlib.h>
 
 typedef int (*EnumWindowsProc)(void *window, void *parameter);
 typedef struct { int left, top, right, bottom; } RECT;
