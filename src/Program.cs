@@ -237,8 +237,8 @@ internal static class RadonTimerWindowGuard
         if (ok == IntPtr.Zero || cancel == IntPtr.Zero) return;
         // With a 400 px client and the lower button bottom at 398, currentMargin is 2 and
         // correction is 6.
-        int buttonTop = Math.Max(okRect.Bottom, cancelRect.Bottom);
-        int currentMargin = client.Height - buttonTop;
+        int buttonBottom = Math.Max(okRect.Bottom, cancelRect.Bottom);
+        int currentMargin = client.Height - buttonBottom;
         int correction = MinimumButtonBottomMargin - currentMargin;
         if (correction <= 0) return;
         // An oversized correction is only logged, and nothing is moved.
