@@ -202,11 +202,8 @@ internal static class RadonTimerWindowGuard
     /// </summary>
     private static bool ChildRectInClient(IntPtr child, IntPtr parent, out Rect rect)
     {
-        Rect screen;
-        if (!GetWindowRect(child, out screen)) { rect = default(Rect); return false; }
-        Rect points = screen;
-        MapWindowPoints(IntPtr.Zero, parent, ref points, 2);
-        rect = points;
+        if (!GetWindowRect(child, out rect)) { rect = default(Rect); return false; }
+        MapWindowPoints(IntPtr.Zero, parent, ref rect, 2);
         return true;
     }
 
